@@ -21,7 +21,7 @@ public static class HataRaporuSuzgeci
         try
         {
             // Key=value secrets go first so the key name and separator survive and only the value
-            // is hidden.
+            // is hidden; a value after a Bearer/Basic scheme word is hidden with it.
             var temiz = AnahtarDeger.Replace(metin, m => m.Groups["ad"].Value + m.Groups["ara"].Value + Gizli);
             temiz = Bearer.Replace(temiz, m => m.Groups[1].Value + " [gizli]");
             temiz = KopruToken.Replace(temiz, Gizli);
@@ -60,7 +60,7 @@ public static class HataRaporuSuzgeci
     private static readonly TimeSpan Sure = TimeSpan.FromMilliseconds(200);
 
     private static readonly Regex AnahtarDeger = new(
-        @"(?<ad>[\w.\-]*(?:password|passwd|pwd|parola|şifre|sifre|token|secret|apikey|api_key|anahtar|dsn|authorization|cookie)[\w.\-]*)(?<ara>""?\s*[:=]\s*""?)(?<deger>[^\s"";,&]+)",
+        @"(?<ad>[\w.\-]*(?:password|passwd|pwd|parola|şifre|sifre|token|secret|apikey|api_key|anahtar|dsn|authorization|cookie)[\w.\-]*)(?<ara>""?\s*[:=]\s*""?)(?<deger>(?:(?:Bearer|Basic)\s+)?[^\s"";,&]+)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, Sure);
 
     private static readonly Regex Bearer = new(@"\b(Bearer|Basic)\s+[A-Za-z0-9._~+/=\-]+",

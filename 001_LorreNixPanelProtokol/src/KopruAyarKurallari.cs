@@ -89,7 +89,7 @@ public static class KopruAyarKurallari
     }
 
     /// <summary>"192.168.76.201:9780" ya da yalnız IPv4; port yoksa protokol komut portu. Geçersizse null.</summary>
-    public static (string AnaMakina, int KomutPortu)? PanelAdresiAyristir(string? deger)
+    public static (string Ip, int Port)? PanelAdresiAyristir(string? deger)
     {
         if (string.IsNullOrWhiteSpace(deger))
         {

@@ -4,10 +4,12 @@ static class ApplicationConfiguration
 {
     public static void Initialize()
     {
-        // These three calls must run before the first form is created; the DPI mode cannot change
-        // once a window exists.
+        // These calls must run before the first form is created; the DPI mode (set only on .NET,
+        // where it exists) cannot change once a window exists.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -84,7 +84,7 @@ public class Worker : BackgroundService
             9781);
         try
         {
-            var bulunanlar = await _kesif.KesfetAsync(ct: ct);
+            var bulunanlar = await _kesif.KesfetAsync(iptalToken: ct);
             if (bulunanlar.Count == 0)
             {
                 _logger.LogInformation("Discover2 taramasında panel bulunamadı.");
@@ -178,7 +178,7 @@ public class Worker : BackgroundService
         try
         {
             var komut = PanelCommandBuilder.CreateGetDeviceInfoCommand();
-            byte[] yanit = await _panelIstemci.KomutGonderVeYanitAlAsync(hedef.Value, komut, ct: ct);
+            byte[] yanit = await _panelIstemci.KomutGonderVeYanitAlAsync(hedef.Value, komut, iptalToken: ct);
             // A reply that does not parse is logged in hex so the raw bytes can be examined.
             if (PanelCommandBuilder.TryParseDeviceInfoResponse(yanit, out byte okuyucuSayisi))
             {

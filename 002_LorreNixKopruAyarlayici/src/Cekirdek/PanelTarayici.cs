@@ -101,7 +101,7 @@ public static class PanelTarayici
                 int n = await akis.ReadAsync(tampon, iptal).AsTask().WaitAsync(TimeSpan.FromSeconds(5), iptal);
                 // Only the bytes actually received are returned; a zero-length read yields an
                 // empty array, which the parse calls are left to reject.
-                return tampon[..n];
+                return tampon.Take(n).ToArray();
             }
 
             if (PanelCommandBuilder.TryParseGetDeviceIdResponse(await KomutAsync(PanelCommandBuilder.CreateGetDeviceIdCommand()), out var kimlik))

@@ -197,17 +197,18 @@ public static class Teshis
             {
                 case BulutGunlukDurumu.Basarili:
                     return new Kontrol("Bulut kimlik doğrulaması", Seviye.Iyi, $"{ZamanDamgasi(satir)} başarılı");
-                case BulutGunlukDurumu.Reddedildi:
-                // An expired connection gets the same advice as a rejection: produce a new key.
-                case BulutGunlukDurumu.BaglantiSuresiDolmus:
+                case BulutGunlukDurumu.Basarisiz:
+                // A key the server keeps refusing gets the same advice as a failed authentication:
+                // produce a new key.
+                case BulutGunlukDurumu.AnahtarReddedildi:
                     return new Kontrol("Bulut kimlik doğrulaması", Seviye.Kotu,
                         $"{ZamanDamgasi(satir)} BAŞARISIZ",
                         "Bağlantı anahtarı yanlış ya da firma panelinde yenilenmiş/silinmiş. Firma paneli › Köprüler'den yeni anahtar üretip Kurulum sekmesine yapıştırın.");
-                case BulutGunlukDurumu.InternetKoptu:
+                case BulutGunlukDurumu.Koptu:
                     return new Kontrol("Bulut kimlik doğrulaması", Seviye.Uyari,
                         $"{ZamanDamgasi(satir)} bağlantı koptu, tekrar deneniyor",
                         "İnternet kesintisi olabilir. Köprü kendi kendine tekrar bağlanır; 1 dakika sonra 'Yeniden Kontrol Et' deyin.");
-                case BulutGunlukDurumu.BaglantiKurulmadi:
+                case BulutGunlukDurumu.AyarEksik:
                     return new Kontrol("Bulut kimlik doğrulaması", Seviye.Kotu,
                         $"{ZamanDamgasi(satir)} köprü bağlanmayı denemedi",
                         "Bulut adresi ya da anahtar eksik/güvensiz. Kurulum sekmesinde düzeltip 'Kaydet ve Uygula' deyin.");
