@@ -227,7 +227,8 @@ public sealed class AnaForm : Form
             // The address goes first, so an unsafe address stops the save before anything is written.
             if (_adresKutusu.Text.Trim() != _yuklenenAdres) { _ayarlar.BulutAdresiYaz(_adresKutusu.Text); }
             if (_tokenKutusu.Text.Trim().Length > 0) { _ayarlar.TokenYaz(_tokenKutusu.Text); }
-            _ayarlar.PanelleriYaz(_paneller);
+            // Each write leaves the file before it in .bak, so an unchanged list is not written again.
+            if (!_paneller.SequenceEqual(_ayarlar.PanelleriOku())) { _ayarlar.PanelleriYaz(_paneller); }
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or IOException)
         {
@@ -235,7 +236,7 @@ public sealed class AnaForm : Form
             return;
         }
 
-        // The bridge reads its settings only at start, so a running service is restarted.
+        // An installed service is restarted so the bridge takes up the new settings.
         if (ServisYonetimi.Durum().Kurulu)
         {
             await ServisIslemiAsync(ServisYonetimi.YenidenBaslat);
@@ -409,7 +410,8 @@ public sealed class AnaForm : Form
 
     private void SonaKaydir()
     {
-        _gunlukMetni.SelectionStart = _gunlukMetni.TextLength;
+        // The caret goes to the start of the last line, so the box is not scrolled sideways too.
+        _gunlukMetni.SelectionStart = _gunlukMetni.Text.LastIndexOf('\n') + 1;
         _gunlukMetni.ScrollToCaret();
     }
 }
