@@ -111,6 +111,7 @@ public class KopruAyarKurallariTestleri
     [Theory]
     [InlineData("db password=hunter2; devam", "db password=[gizli]; devam")]
     [InlineData("istek Bearer abcDEF.123", "istek Bearer [gizli]")]
+    [InlineData("Authorization: Bearer kisaGizliDeger", "Authorization: [gizli]")]
     [InlineData("anahtar PAK-0123abcdef-89abcdef geldi", "anahtar [gizli] geldi")]
     [InlineData("kime ali.veli@ornek.com.tr", "kime [e-posta]")]
     [InlineData("blob QWxhZGRpbjpvcGVuIHNlc2FtZTEyMzQ1Ng== son", "blob [gizli] son")]
@@ -119,8 +120,4 @@ public class KopruAyarKurallariTestleri
     [InlineData("kart 12345678 bitti", "kart [numara] bitti")]
     public void Hata_raporu_gizlileri_maskeler(string metin, string beklenen) =>
         Assert.Equal(beklenen, HataRaporuSuzgeci.Suz(metin));
-
-    [Fact]
-    public void Authorization_basligindaki_anahtar_maskelenir() =>
-        Assert.DoesNotContain("kisaGizliDeger", HataRaporuSuzgeci.Suz("Authorization: Bearer kisaGizliDeger"));
 }
