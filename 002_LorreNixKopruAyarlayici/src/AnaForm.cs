@@ -145,13 +145,15 @@ public sealed class AnaForm : Form
         _dosyaEtiketi.Text = _ayarlar.Bulundu
             ? $"Ayar dosyası: {_ayarlar.DosyaYolu} ({_ayarlar.KaynakAciklamasi})"
             : "Ayar dosyası bulunamadı. Köprü kurulu değilse kurulum programını çalıştırın ya da dosyayı elle seçin.";
-        _yuklenenAdres = _ayarlar.BulutAdresi();
+        // One read serves every field, so they all show the same version of the file.
+        KopruAyarOzeti? ozet = _ayarlar.Oku();
+        _yuklenenAdres = ozet?.BulutWsUrl ?? "";
         _adresKutusu.Text = _yuklenenAdres;
         _tokenKutusu.Text = "";
-        _tokenDurumu.Text = _ayarlar.TokenTanimliMi()
-            ? $"Tanımlı ({KopruAyarKurallari.TokenGorunumu(_ayarlar.Oku()?.TokenOnEki)})"
+        _tokenDurumu.Text = ozet is { TokenTanimli: true }
+            ? $"Tanımlı ({KopruAyarKurallari.TokenGorunumu(ozet.TokenOnEki)})"
             : "Boş";
-        _paneller = _ayarlar.PanelleriOku();
+        _paneller = ozet?.Paneller.ToList() ?? new List<PanelEslemesi>();
         PanelListesiniDoldur();
     }
 
