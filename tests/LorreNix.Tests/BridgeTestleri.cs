@@ -40,15 +40,19 @@ public class BridgeTestleri
     [Theory]
     [InlineData("5555CCCC0106", false, 2)]    // okuma: panel yanıtsız kapatınca yeniden denenir
     [InlineData("5555CCCC21080101", true, 1)] // yazma: gönderildikten sonra panel susarsa yeniden denenmez
+    [InlineData("5555CCCC21080101", false, 1)] // yazma: gönderildikten sonra panel yanıtsız kapatırsa da yeniden denenmez
     public async Task Yanitsiz_panelde_tekrar_kurali(string komutHex, bool sessiz, int baglanti)
     {
         using var panel = new SahtePanel(yanitsizKapat: 1, sessiz: sessiz);
         var gorev = new PanelDirectClient().KomutGonderVeYanitAlAsync(
-            new PanelHedefi("127.0.0.1", panel.Port), Convert.FromHexString(komutHex), TimeSpan.FromMilliseconds(500));
+            new PanelHedefi("127.0.0.1", panel.Port), Convert.FromHexString(komutHex), TimeSpan.FromSeconds(2));
         if (baglanti > 1)
             Assert.Equal(SahtePanel.Yanit(0x01), await gorev);
         else
-            await Assert.ThrowsAsync<TimeoutException>(() => gorev);
+        {
+            var hata = await Assert.ThrowsAnyAsync<Exception>(() => gorev);
+            Assert.True(sessiz ? hata is TimeoutException : hata is IOException, hata.ToString());
+        }
         Assert.Equal(baglanti, panel.BaglantiSayisi);
     }
 

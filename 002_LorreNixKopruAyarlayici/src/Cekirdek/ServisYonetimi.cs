@@ -52,6 +52,10 @@ public static class ServisYonetimi
         if (servis.Status is ServiceControllerStatus.StartPending or ServiceControllerStatus.Running)
             return;
 
+        // A service that is still stopping is waited for first; the service manager rejects Start
+        // until it has stopped.
+        if (servis.Status == ServiceControllerStatus.StopPending)
+            servis.WaitForStatus(ServiceControllerStatus.Stopped, Zamanasimi);
         servis.Start();
         // Throws System.ServiceProcess.TimeoutException if the service is not running within 20
         // seconds.
@@ -62,11 +66,15 @@ public static class ServisYonetimi
     {
         using var servis = new ServiceController(KopruAyarlari.ServisAdi);
 
-        // StopPending is not skipped; Stop is called again and then the wait runs.
+        // A stop already under way is only waited for, since the service manager rejects a second
+        // Stop; a service that is still starting is first waited for until it runs.
         if (servis.Status == ServiceControllerStatus.Stopped)
             return;
 
-        servis.Stop();
+        if (servis.Status == ServiceControllerStatus.StartPending)
+            servis.WaitForStatus(ServiceControllerStatus.Running, Zamanasimi);
+        if (servis.Status != ServiceControllerStatus.StopPending)
+            servis.Stop();
         servis.WaitForStatus(ServiceControllerStatus.Stopped, Zamanasimi);
     }
 

@@ -55,7 +55,7 @@ public class PanelDirectClient : IPanelIstemci
                 return await TekDenemeAsync(hedef, komut, Kucuk(denemeSuresi, kalan), durum, iptalToken);
             }
             catch (Exception ex) when (GecicidirMi(ex) && deneme < EnFazlaDeneme &&
-                                       TekrarEdilebilirMi(tekrarGuvenli, durum.KomutYazildi && ex is not PanelYanitsizKapattiException))
+                                       TekrarEdilebilirMi(tekrarGuvenli, durum.KomutYazildi))
             {
                 sonHata = ex;
                 // The back-off grows linearly: 120 ms after the first failure, 240 ms after the
