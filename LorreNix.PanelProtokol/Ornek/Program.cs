@@ -4,7 +4,7 @@
 // satırlara bölünmüş gelebilir, paketler arasında başıboş baytlar olabilir. Tek bir tampon tüm
 // satırlar boyunca korunur. Her geçiş kaydı için olay ve panele dönülecek onay (ACK) yazılır.
 //
-// Çalıştırma: echo "AAAA3333..." | dotnet run --project 001_LorreNixPanelProtokol/Ornek
+// Çalıştırma: echo "AAAA3333..." | dotnet run --project LorreNix.PanelProtokol/Ornek
 using System.Globalization;
 using LorreNix.PanelProtokol;
 
