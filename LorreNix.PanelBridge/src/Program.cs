@@ -24,19 +24,19 @@ if (string.IsNullOrWhiteSpace(veriKlasoruAdi))
     veriKlasoruAdi = "LorreNixKopru";
 }
 
-var commonDataYolu = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-var varsayilanKoprKlasoru = System.IO.Path.Combine(commonDataYolu, veriKlasoruAdi);
-var jsonYolu = System.IO.Path.Combine(varsayilanKoprKlasoru, "appsettings.json");
+var programDataYolu = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+var veriKlasoru = System.IO.Path.Combine(programDataYolu, veriKlasoruAdi);
+var jsonYolu = System.IO.Path.Combine(veriKlasoru, "appsettings.json");
 
 // Optional, so a missing file is skipped; it is added after the defaults, so its keys override
 // earlier sources, and edits are reloaded while running.
 builder.Configuration.AddJsonFile(jsonYolu, optional: true, reloadOnChange: true);
 
 // Günlük hem konsola hem de dosyaya yazılır.
-var koprGunDizini = System.IO.Path.Combine(varsayilanKoprKlasoru, "gunluk");
+var gunlukKlasoru = System.IO.Path.Combine(veriKlasoru, "gunluk");
 // The file logger is added alongside the default providers, so console output keeps working.
 builder.Logging.AddProvider(
-    new DosyaGunlukcuSaglayici(koprGunDizini, LogLevel.Information));
+    new DosyaGunlukcuSaglayici(gunlukKlasoru, LogLevel.Information));
 
 // Windows Service kayıt adı — PanelBridge:ServisAdi üzerinden ayarlanabilir.
 var servisAdi = builder.Configuration["PanelBridge:ServisAdi"];

@@ -100,13 +100,13 @@ public static class KopruAyarKurallari
         var ip = deger;
         var port = VarsayilanKomutPortu;
 
-        var iki = deger.LastIndexOf(':');
+        var ikiNokta = deger.LastIndexOf(':');
         // More than one colon (e.g. IPv6) skips the port split, and the IPv4 check below then
         // rejects it.
-        if (iki > 0 && deger.Count(c => c == ':') == 1)
+        if (ikiNokta > 0 && deger.Count(c => c == ':') == 1)
         {
-            ip = deger[..iki];
-            if (!int.TryParse(deger[(iki + 1)..], out port) || port is < 1 or > 65535)
+            ip = deger[..ikiNokta];
+            if (!int.TryParse(deger[(ikiNokta + 1)..], out port) || port is < 1 or > 65535)
             {
                 return null;
             }
@@ -144,15 +144,14 @@ public static class KopruAyarKurallari
         var eslesmeler = new List<PanelEslemesi>();
         if ((bridge?["PanelEslesmeleri"] as JsonObject) is { } harita)
         {
-            foreach (var (anahtar, deger) in harita)
+            foreach (var (seri, deger) in harita)
             {
-                var seri = anahtar;
-                var mesafe = Metin(deger);
-                if (!string.IsNullOrWhiteSpace(seri) && !string.IsNullOrWhiteSpace(mesafe))
+                var adres = Metin(deger);
+                if (!string.IsNullOrWhiteSpace(seri) && !string.IsNullOrWhiteSpace(adres))
                 {
                     // Entries with a blank key or a non-string value are dropped silently; the key
                     // is kept untrimmed.
-                    eslesmeler.Add(new PanelEslemesi(seri!, mesafe!.Trim()));
+                    eslesmeler.Add(new PanelEslemesi(seri!, adres!.Trim()));
                 }
             }
         }

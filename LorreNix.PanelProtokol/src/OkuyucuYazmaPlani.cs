@@ -8,8 +8,8 @@ public static class OkuyucuYazmaPlani
 {
     public static IReadOnlyList<OkuyucuYazmaAdimi> Olustur(byte okuyucuIndex, byte okuyucuTipi, byte soket, byte yon, bool logAktif, byte roleNo, byte roleSuresiSn, bool antiPassbackAktif)
     {
-        // The same flag value goes to both commands so level and reader settings agree.
-        var amacx = (byte)(antiPassbackAktif ? 1 : 0);
+        // The same level goes to both commands so level and reader settings agree.
+        var seviye = (byte)(antiPassbackAktif ? 1 : 0);
         var adimlar = new List<OkuyucuYazmaAdimi>(2);
         // The level entry must be enabled before the reader is told to use anti-passback;
         // otherwise the reader step is sent alone.
@@ -17,13 +17,13 @@ public static class OkuyucuYazmaPlani
         {
             adimlar.Add(new OkuyucuYazmaAdimi(
                 "Erişim seviyesi (SetLevelInfo)",
-                PanelCommandBuilder.CreateSetLevelInfoCommand(amacx, true),
+                PanelCommandBuilder.CreateSetLevelInfoCommand(seviye, true),
                 yanit => PanelCommandBuilder.TryParseSetLevelInfoResponse(yanit, out var aktifYanit) && aktifYanit));
         }
 
         adimlar.Add(new OkuyucuYazmaAdimi(
             "Okuyucu ayarı (SetReaderInfo)",
-            PanelCommandBuilder.CreateSetReaderInfoCommand(okuyucuIndex, okuyucuTipi, soket, yon, amacx, antiPassbackAktif, roleNo, roleSuresiSn, logAktif),
+            PanelCommandBuilder.CreateSetReaderInfoCommand(okuyucuIndex, okuyucuTipi, soket, yon, seviye, antiPassbackAktif, roleNo, roleSuresiSn, logAktif),
             yanit => PanelCommandBuilder.TryParseSetReaderInfoResponse(yanit, out var ack) && ack));
 
         // Steps must run in list order, and each one's response must pass before the next is sent.

@@ -51,14 +51,14 @@ public static class PanelCommandBuilder
 
     public static byte[] CreateGetTimeCommand() => Cerceve(GetTimeKomutu);
 
-    /// <summary>Veri: amacx, aktif (0/1).</summary>
-    public static byte[] CreateSetLevelInfoCommand(byte amacx, bool aktif) =>
-        Cerceve(SetLevelInfoKomutu, amacx, Bayt(aktif));
+    /// <summary>Veri: seviye, aktif (0/1).</summary>
+    public static byte[] CreateSetLevelInfoCommand(byte seviye, bool aktif) =>
+        Cerceve(SetLevelInfoKomutu, seviye, Bayt(aktif));
 
-    /// <summary>Veri: okuyucu, tip, soket, yön, amacx, anti-passback, röle no, röle süresi (sn), log aktif.</summary>
-    public static byte[] CreateSetReaderInfoCommand(byte okuyucuIndex, byte okuyucuTipi, byte soket, byte yon, byte amacx,
+    /// <summary>Veri: okuyucu, tip, soket, yön, seviye, anti-passback, röle no, röle süresi (sn), log aktif.</summary>
+    public static byte[] CreateSetReaderInfoCommand(byte okuyucuIndex, byte okuyucuTipi, byte soket, byte yon, byte seviye,
         bool antiPassbackAktif, byte roleNo, byte roleSuresiSn, bool logAktif) =>
-        Cerceve(SetReaderInfoKomutu, okuyucuIndex, okuyucuTipi, soket, yon, amacx,
+        Cerceve(SetReaderInfoKomutu, okuyucuIndex, okuyucuTipi, soket, yon, seviye,
             Bayt(antiPassbackAktif), roleNo, roleSuresiSn, Bayt(logAktif));
 
     /// <summary>Veri: tek bayt bayrak (0/1).</summary>
@@ -147,7 +147,7 @@ public static class PanelCommandBuilder
         return true;
     }
 
-    /// <summary>Veri 0: amacx, 1: panelin şimdi tuttuğu aktif değeri.</summary>
+    /// <summary>Veri 0: seviye, 1: panelin şimdi tuttuğu aktif değeri.</summary>
     public static bool TryParseSetLevelInfoResponse(byte[] yanit, out bool aktif)
     {
         aktif = false;

@@ -60,7 +60,7 @@ void DurumuYaz()
     lock (kilit)
     {
         Yaz("okuyucular: " + (okuyucular.Count == 0 ? "-" : string.Join("; ", okuyucular.Select(o => $"{o.Key}: {o.Value}"))));
-        Yaz("seviyeler: " + (seviyeler.Count == 0 ? "-" : string.Join("; ", seviyeler.Select(s => $"amacx {s.Key}={(s.Value ? "aktif" : "pasif")}"))));
+        Yaz("seviyeler: " + (seviyeler.Count == 0 ? "-" : string.Join("; ", seviyeler.Select(s => $"seviye {s.Key}={(s.Value ? "aktif" : "pasif")}"))));
     }
 }
 
@@ -101,14 +101,14 @@ byte[]? Yanitla(byte[] istek)
         {
             bool aktif;
             lock (kilit) aktif = seviyeler[veri[0]] = veri[1] != 0;
-            Yaz($"SetLevelInfo amacx {veri[0]} → {(aktif ? "aktif" : "pasif")}");
+            Yaz($"SetLevelInfo seviye {veri[0]} → {(aktif ? "aktif" : "pasif")}");
             var yanit = Cerceve(0x22, veri[0], (byte)(aktif ? 1 : 0));
             DurumuYaz();
             return yanit;
         }
         case 0x23 when veri.Length >= 9:
         {
-            var ayar = $"tip {veri[1]}, soket {veri[2]}, yön {veri[3]}, amacx {veri[4]}, antipassback {veri[5]}, röle {veri[6]}, röle süresi {veri[7]} sn, log {veri[8]}";
+            var ayar = $"tip {veri[1]}, soket {veri[2]}, yön {veri[3]}, seviye {veri[4]}, antipassback {veri[5]}, röle {veri[6]}, röle süresi {veri[7]} sn, log {veri[8]}";
             lock (kilit) okuyucular[veri[0]] = ayar;
             Yaz($"SetReaderInfo okuyucu {veri[0]} → kabul");
             DurumuYaz();

@@ -168,9 +168,9 @@ public static class PanelTarayici
 
             while (!zamanaski.IsCancellationRequested)
             {
-                UdpReceiveResult sonuc2 = await udp.ReceiveAsync(zamanaski.Token);
+                UdpReceiveResult yanit = await udp.ReceiveAsync(zamanaski.Token);
                 // Replies from the same IP overwrite each other, so each panel appears once.
-                if (PanelCommandBuilder.TryParseDiscover2Response(sonuc2.Buffer, out var bilgi))
+                if (PanelCommandBuilder.TryParseDiscover2Response(yanit.Buffer, out var bilgi))
                     sonuc[bilgi.IpAdresi] = bilgi;
             }
         }

@@ -118,13 +118,13 @@ public static class ServisYonetimi
             if (string.IsNullOrWhiteSpace(yazi))
                 return (false, "Okunamadı");
 
-            string? od = yazi.Split('\n').FirstOrDefault(s => s.Contains("RESET_PERIOD"));
-            if (od == null)
+            string? sifirlamaSatiri = yazi.Split('\n').FirstOrDefault(s => s.Contains("RESET_PERIOD"));
+            if (sifirlamaSatiri == null)
                 return (false, "Kurtarma ayarı tanımsız");
 
             // Takes the text after the last colon on the RESET_PERIOD line, e.g. "RESET_PERIOD (in
             // seconds)    : 86400" gives 86400.
-            if (!int.TryParse(od.Split(':').LastOrDefault()?.Trim(), out int saniye))
+            if (!int.TryParse(sifirlamaSatiri.Split(':').LastOrDefault()?.Trim(), out int saniye))
                 return (false, "Okunamadı");
 
             // RESTART is searched in the whole output, not just the actions line.

@@ -276,9 +276,9 @@ public static class Teshis
         sb.AppendLine("--- TANIMLI PANELLER ---");
         // The settings are read again here rather than taken from the checks, so the report lists
         // every defined panel even if the checks stopped early.
-        var panelLer = ayarlar.PanelleriOku();
-        if (panelLer.Count == 0) sb.AppendLine("(yok)");
-        foreach (var p in panelLer) sb.AppendLine($"{p.SeriNo}  →  {p.Adres}");
+        var paneller = ayarlar.PanelleriOku();
+        if (paneller.Count == 0) sb.AppendLine("(yok)");
+        foreach (var p in paneller) sb.AppendLine($"{p.SeriNo}  →  {p.Adres}");
 
         sb.AppendLine();
         sb.AppendLine("--- BU BİLGİSAYARIN AĞI ---");

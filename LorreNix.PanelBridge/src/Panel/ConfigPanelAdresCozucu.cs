@@ -45,9 +45,8 @@ public class ConfigPanelAdresCozucu : IPanelAdresCozucu
     {
         // "ip" ya da "ip:port" biçimi ve sınır kuralı protokol kütüphanesindeki
         // tek kaynaktan geliyor (bkz. KopruAyarKurallari).
-        var parsed = KopruAyarKurallari.PanelAdresiAyristir(deger);
         // Maps the library's tuple to the bridge's own type; null stays null for invalid or
         // missing input.
-        return parsed is { } p ? new PanelHedefi(p.Item1, p.Item2) : null;
+        return KopruAyarKurallari.PanelAdresiAyristir(deger) is { } p ? new PanelHedefi(p.Ip, p.Port) : null;
     }
 }

@@ -7,7 +7,7 @@ namespace LorreNix.PanelBridge.Panel;
 
 /// <summary>
 /// Panele doğrudan TCP bağlantısıyla komut gönderip yanıtını toplar.
-/// Yanıt başlığından gövde uzunluğu çözülebiliyorsa o uzunluğa kadar okunur; çözülemiyorsa
+/// Yanıt başlığından uzunluk çözülebiliyorsa o uzunluğa kadar okunur; çözülemiyorsa
 /// parçalar kısa bekleme süreleriyle en fazla 4096 bayta kadar toplanır.
 /// </summary>
 public class PanelDirectClient : IPanelIstemci
@@ -173,10 +173,10 @@ public class PanelDirectClient : IPanelIstemci
         // guarantees they are written.
         var dizi = toplam.GetBuffer();
         if (dizi[0] != 0x55 || dizi[1] != 0x55 || dizi[2] != 0xCC || dizi[3] != 0xCC) return 0;
-        int gövde = dizi[5];
+        int uzunluk = dizi[5];
         // A single length byte can only be 0–255, so in practice only the lower bound of 6 rejects
         // anything.
-        if (gövde is < 6 or > MaksYanitBoyutu) return 0;
-        return gövde;
+        if (uzunluk is < 6 or > MaksYanitBoyutu) return 0;
+        return uzunluk;
     }
 }

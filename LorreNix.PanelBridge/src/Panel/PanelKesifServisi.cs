@@ -4,7 +4,7 @@ using LorreNix.PanelProtokol;
 
 namespace LorreNix.PanelBridge.Panel;
 
-/// <summary>Yerel ağda discv2 yayını gönderip panelleri tespit eder (her IP için tek kayıt).</summary>
+/// <summary>Yerel ağda Discover2 yayını gönderip panelleri tespit eder (her IP için tek kayıt).</summary>
 public class PanelKesifServisi
 {
     public const int Port = 9781;
