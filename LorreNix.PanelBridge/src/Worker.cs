@@ -81,7 +81,7 @@ public class Worker : BackgroundService
     {
         _logger.LogInformation(
             "UDP Discover2 (port {Port}) ile yerel ağ taranıyor...",
-            9781);
+            PanelKesifServisi.Port);
         try
         {
             var bulunanlar = await _kesif.KesfetAsync(iptalToken: ct);

@@ -9,5 +9,5 @@ public sealed record PanelGecisOlayi(string PanelKimligi, bool KayitGecerli, str
     /// <summary>
     /// SonucKodu 10 ise geçiş başarılıdır.
     /// </summary>
-    public bool Basarili => SonucKodu == 10;
+    public bool Basarili => SonucKodu == PanelSonucKodlari.Basarili;
 }

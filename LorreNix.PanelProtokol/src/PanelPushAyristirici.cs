@@ -54,7 +54,7 @@ public static class PanelPushAyristirici
                 biriken.RemoveRange(0, baslangic);
 
             // Fifteen bytes are needed to read the second marker, the command and the length byte.
-            if (biriken.Count < 15)
+            if (biriken.Count < BaslikBoyutu)
                 break;
 
             // İkinci başlık (9-12) doğrulanır.
@@ -69,7 +69,7 @@ public static class PanelPushAyristirici
             // maximum.
             int paketUzunlugu = biriken[14] + 9;
             // Length bytes below 6 would give a packet shorter than its own header.
-            if (paketUzunlugu < 15)
+            if (paketUzunlugu < BaslikBoyutu)
             {
                 biriken.RemoveAt(0);
                 continue;
@@ -124,13 +124,12 @@ public static class PanelPushAyristirici
         if (!LogPaketiMi(paket, out int islemNo))
             return false;
 
-        int o = YapiBaslangici; // 15
         var kart = new System.Text.StringBuilder(12);
         for (int i = 0; i < 12; i++)
         {
             // Card text sits at bytes 23–34. Zero bytes are skipped as padding, and any
             // non-printable character rejects the whole record.
-            byte c = paket[o + 8 + i];
+            byte c = paket[YapiBaslangici + 8 + i];
             if (c == 0) continue;
             if (c < 33 || c > 126) return false;
             kart.Append((char)c);
@@ -140,7 +139,7 @@ public static class PanelPushAyristirici
 
         // From g = 35: validity flag, reader index, five raw card bytes read big-endian, then the
         // result code at byte 52.
-        int g = o + 8 + 12;
+        int g = YapiBaslangici + 8 + 12;
         bool gecerli = paket[g] != 0;
         byte okuyucu = paket[g + 1];
 
@@ -170,12 +169,12 @@ public static class PanelPushAyristirici
     /// </summary>
     public static byte[] CreateLogAck(int islemNo)
     {
-        var buf = new byte[15];
+        var buf = new byte[BaslikBoyutu];
         buf[0] = 0xAA; buf[1] = 0xAA; buf[2] = 0x33; buf[3] = 0x33; // header
         buf[4] = 0x00;
         BitConverter.GetBytes(islemNo).CopyTo(buf, 5);
         buf[9] = 0x55; buf[10] = 0x55; buf[11] = 0xCC; buf[12] = 0xCC;
-        buf[13] = 0x52;
+        buf[13] = LogYanitKomutu;
         // Length byte 6 gives 6 + 9 = 15, the size of this reply.
         buf[14] = 0x06;
         return buf;

@@ -171,7 +171,7 @@ public sealed class BulunanPanel
     public int? PushPortu { get; set; }
     public double? SaatSapmasi { get; set; }
     public bool AgGecidiEksik => string.IsNullOrWhiteSpace(AgGecidi) || AgGecidi.Trim() == "0.0.0.0";
-    public int Port { get; init; } = 9780;
+    public int Port { get; init; } = PanelTarayici.KomutPortu;
     public string SeriNo { get; set; } = "";
     public string AgGecidi { get; set; } = "";
     public string Maske { get; set; } = "";

@@ -17,7 +17,7 @@ public sealed class PanelEkleFormu : Form
     private readonly Label _okumaDurumu = new();
     private readonly Button _kimlikOkuButonu = new();
 
-    private const int KimlikEnFazlaUzunluk = 12;
+    private const int KimlikEnFazlaUzunluk = KopruAyarKurallari.SeriNoEnFazla;
     private static readonly Color HataKirmizisi = Color.FromArgb(192, 57, 43);
 
     public PanelEkleFormu(PanelEslemesi? duzenlenen = null)

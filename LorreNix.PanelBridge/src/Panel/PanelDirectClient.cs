@@ -168,7 +168,7 @@ public class PanelDirectClient : IPanelIstemci
     /// <summary>Ham ilk parçadan beklenen yanıt uzunluğunu çıkarır.</summary>
     public static int BeklenenUzunluk(MemoryStream toplam)
     {
-        if (toplam.Length < 6) return 0;
+        if (toplam.Length < PanelCommandBuilder.BaslikBoyutu) return 0;
         // GetBuffer avoids a copy; only the first 6 bytes are read, and the length check above
         // guarantees they are written.
         var dizi = toplam.GetBuffer();
@@ -176,7 +176,7 @@ public class PanelDirectClient : IPanelIstemci
         int uzunluk = dizi[5];
         // A single length byte can only be 0–255, so in practice only the lower bound of 6 rejects
         // anything.
-        if (uzunluk is < 6 or > MaksYanitBoyutu) return 0;
+        if (uzunluk is < PanelCommandBuilder.BaslikBoyutu or > MaksYanitBoyutu) return 0;
         return uzunluk;
     }
 }
